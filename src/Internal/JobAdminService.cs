@@ -113,7 +113,8 @@ internal sealed class JobAdminService : IJobAdminService
                 var summary = stored.GetValueOrDefault(jobType) ?? new JobTypeSummary(
                     jobType,
                     Enum.GetValues<QueueJobProcessingStatus>()
-                        .ToDictionary(status => status, _ => 0));
+                        .ToDictionary(status => status, _ => 0),
+                    null, null, null, [], false);
                 return summary with
                 {
                     Schedules = [.. schedules[jobType]],
