@@ -27,10 +27,12 @@ public static class QueueServiceCollectionExtensions
         services.AddScoped<IJobCancellationService, JobCancellationService>();
         services.AddScoped<IJobAdminService, JobAdminService>();
         services.AddScoped<IQueuePublisher, QueuePublisher>();
+        services.AddScoped<IQueueProcessor, QueueProcessor>();
 
         services.AddSingleton<QueueMetrics>();
         services.AddSingleton<IQueueStore, ChannelQueueStore>();
         services.AddSingleton<IQueueSubscriber, QueueSubscriber>();
+        services.AddHostedService<QueueHostedService>();
         services.AddHostedService<RecurringJobHostedService>();
         return services;
     }

@@ -2,6 +2,7 @@ using Elladex.Queue.Abstractions;
 using Elladex.Queue.InMemory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Elladex.Queue.Tests;
 
@@ -17,14 +18,57 @@ public sealed class TestData : BaseJobData, IJobOwnership
     public override string? PartitionKey => Partition;
 }
 
+/// <summary>Что видели тестовые обработчики: запуски по имени и наибольшее число одновременных запусков.</summary>
+public sealed class Probe
+{
+    private int _running;
+    public readonly List<string> Started = [];
+    public int MaxConcurrent;
+
+    public async Task RunAsync(string name, Func<Task> work)
+    {
+        lock (Started) Started.Add(name);
+        var running = Interlocked.Increment(ref _running);
+        lock (Started) MaxConcurrent = Math.Max(MaxConcurrent, running);
+        try { await work(); }
+        finally { Interlocked.Decrement(ref _running); }
+    }
+}
+
+/// <summary>Тестовый обработчик: поведение задаётся именем в данных задачи.</summary>
+public sealed class TestProcessor(IJobStatusReporter reporter, Probe probe, ILogger<TestProcessor> logger)
+    : BaseJobProcessor<TestData>(logger)
+{
+    public override string JobType => "test";
+
+    public override Task ProcessAsync(TestData jobData, CancellationToken ct = default) => probe.RunAsync(jobData.Name, async () =>
+    {
+        switch (jobData.Name)
+        {
+            case "fail": throw new InvalidOperationException("boom");
+            case "partial": throw new PartiallyProcessedException();
+            case "slow": await Task.Delay(300, ct); break;
+            case "block": await Task.Delay(Timeout.Infinite, ct); break;
+        }
+
+        await reporter.ReportStageAsync("working", 50, ct);
+        await reporter.SetResultRefAsync("ref:" + jobData.Name, ct);
+    });
+}
+
 /// <summary>Хост, собранный так, как его собирает пользователь библиотеки.</summary>
 internal static class QueueTestHost
 {
     public static IHost Build(Action<IServiceCollection>? services = null, Action<QueueOptions>? options = null)
     {
         var builder = Host.CreateApplicationBuilder();
-        builder.Services.AddElladexQueue(options);
+        builder.Services.AddElladexQueue(o =>
+        {
+            o.DispatchInterval = o.RequeueDelay = o.CancellationPollInterval = TimeSpan.FromMilliseconds(50);
+            options?.Invoke(o);
+        });
         builder.Services.AddElladexQueueInMemory();
+        builder.Services.AddSingleton<Probe>();
         services?.Invoke(builder.Services);
         return builder.Build();
     }
@@ -37,4 +81,28 @@ internal static class QueueTestHost
 
     public static Task<T> Get<TService, T>(this IHost host, Func<TService, Task<T>> action) where TService : notnull
         => host.InScopeAsync(sp => action(sp.GetRequiredService<TService>()));
+
+    public static Task<Guid?> EnqueueAsync(this IHost host, TestData data, string jobType = "test")
+        => host.Get<IQueuePublisher, Guid?>(p => p.EnqueueAsync(jobType, data));
+
+    public static async Task<JobAdminItem> ItemAsync(this IHost host, Guid? id)
+        => (await host.Get<IJobAdminService, JobAdminDetails?>(a => a.GetAsync(id!.Value)))!.Item;
+
+    /// <summary>Ждёт условия не дольше 10 секунд.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> condition)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (!await condition())
+            await Task.Delay(20, timeout.Token);
+    }
+
+    public static async Task<JobAdminItem> WaitForAsync(this IHost host, Guid? id, params QueueJobProcessingStatus[] statuses)
+    {
+        await UntilAsync(async () =>
+        {
+            var status = (await host.ItemAsync(id)).ProcessingStatus;
+            return statuses.Contains(status);
+        });
+        return await host.ItemAsync(id);
+    }
 }

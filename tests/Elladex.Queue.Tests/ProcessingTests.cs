@@ -1,0 +1,117 @@
+using Elladex.Queue.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using static Elladex.Queue.Abstractions.QueueJobProcessingStatus;
+
+namespace Elladex.Queue.Tests;
+
+public class ProcessingTests
+{
+    private sealed class BusinessClassifier : IQueueErrorClassifier
+    {
+        public QueueJobProcessingStatus Classify(Exception exception) => BusinessError;
+    }
+
+    private static async Task<IHost> StartAsync(Action<JobTypeOptions>? jobType = null,
+        Action<IServiceCollection>? services = null, Action<QueueOptions>? options = null)
+    {
+        var host = QueueTestHost.Build(s =>
+        {
+            s.AddQueueJobProcessor<TestProcessor>("test", jobType);
+            services?.Invoke(s);
+        }, options);
+        await host.StartAsync();
+        return host;
+    }
+
+    [Fact]
+    public async Task Job_IsProcessedOnceWithWhatItReported_OrPartially()
+    {
+        using var host = await StartAsync();
+
+        var id = await host.EnqueueAsync(new TestData { Name = "ok" });
+        var partial = await host.EnqueueAsync(new TestData { Name = "partial" });
+
+        var item = await host.WaitForAsync(id, Processed);
+        Assert.Equal((JobStatus.Succeeded, "working", 50, 1), (item.Status, item.Stage, item.Progress, item.ExecuteCounter));
+        Assert.Equal("ref:ok", (await host.Get<IJobAdminService, JobAdminDetails?>(a => a.GetAsync(id!.Value)))!.ResultRef);
+        Assert.Equal(JobStatus.Succeeded, (await host.WaitForAsync(partial, PartiallyProcessed)).Status);
+        Assert.Equal(["ok", "partial"], host.Services.GetRequiredService<Probe>().Started);
+    }
+
+    [Fact]
+    public async Task Failure_IsBusinessErrorWhenClassifiedSo_ElseSystemError()
+    {
+        foreach (var (classified, expected) in new[] { (true, BusinessError), (false, SystemError) })
+        {
+            using var host = await StartAsync(services: s =>
+            {
+                if (classified) s.AddSingleton<IQueueErrorClassifier, BusinessClassifier>();
+            }, options: o => o.DispatchInterval = TimeSpan.FromHours(1));
+
+            var id = await host.EnqueueAsync(new TestData { Name = "fail" });
+
+            var item = await host.WaitForAsync(id, expected);
+            var status = await host.Get<IJobStatusStore, JobStatusSnapshot?>(s => s.GetAsync(id!.Value));
+            Assert.Equal(("boom", JobStatus.Failed, "boom"), (item.ErrorMessage, status!.Value.Status, status.Value.ErrorMessage));
+        }
+    }
+
+    [Fact]
+    public async Task SystemError_IsRetriedUntilMaxAttempts()
+    {
+        using var host = await StartAsync(o => o.MaxAttempts = 2);
+
+        var id = await host.EnqueueAsync(new TestData { Name = "fail" });
+
+        var item = await host.WaitForAsync(id, AttemptLimitExceeded);
+        Assert.Equal((2, JobStatus.Failed), (item.ExecuteCounter, item.Status));
+        Assert.Equal(["fail", "fail"], host.Services.GetRequiredService<Probe>().Started);
+    }
+
+    [Fact]
+    public async Task BusyPartition_SkipsOrRequeuesPerPolicy()
+    {
+        foreach (var policy in new[] { PartitionConflictPolicy.Skip, PartitionConflictPolicy.Requeue })
+        {
+            using var host = await StartAsync(o => (o.MaxParallelism, o.PartitionConflictPolicy) = (2, policy));
+
+            var jobs = await host.Get<IQueuePublisher, IReadOnlyCollection<NewQueueJob>>(p => p.EnqueueRangeAsync("test",
+                [new TestData { Name = "slow", Partition = "p" }, new TestData { Name = "slow", Partition = "p" }]));
+
+            var items = new List<JobAdminItem>();
+            foreach (var job in jobs)
+                items.Add(await host.WaitForAsync(job.Id, Processed, Skipped));
+            var ended = items.Select(i => (i.ProcessingStatus, i.Status)).Order();
+            Assert.Equal(policy == PartitionConflictPolicy.Skip
+                ? [(Processed, JobStatus.Succeeded), (Skipped, JobStatus.Cancelled)]
+                : [(Processed, JobStatus.Succeeded), (Processed, JobStatus.Succeeded)], ended);
+            Assert.Equal(1, host.Services.GetRequiredService<Probe>().MaxConcurrent);
+        }
+    }
+
+    [Fact]
+    public async Task TenantCancellation_StopsQueuedAndRunningJobsOnly()
+    {
+        using var host = await StartAsync();
+        var company = Guid.NewGuid();
+        Task<bool> CancelAsync(Guid? id, Guid companyId)
+            => host.Get<IJobCancellationService, bool>(c => c.RequestCancellationAsync(id!.Value, companyId));
+
+        var running = await host.EnqueueAsync(new TestData { Name = "block", CompanyId = company });
+        var queued = await host.EnqueueAsync(new TestData { Name = "queued", CompanyId = company });
+        await host.WaitForAsync(running, Processing);
+
+        Assert.False(await CancelAsync(running, Guid.NewGuid()));
+        Assert.True(await CancelAsync(queued, company));
+        Assert.Equal(Skipped, (await host.ItemAsync(queued)).ProcessingStatus);
+        Assert.Equal(JobStatus.Running, (await host.ItemAsync(running)).Status);
+        Assert.True(await CancelAsync(running, company));
+        Assert.Equal(JobStatus.Cancelled, (await host.WaitForAsync(running, Interrupted)).Status);
+
+        var after = await host.EnqueueAsync(new TestData { Name = "after", CompanyId = company });
+        await host.WaitForAsync(after, Processed);
+        Assert.False(await CancelAsync(after, company));
+        Assert.Equal(["block", "after"], host.Services.GetRequiredService<Probe>().Started);
+    }
+}
