@@ -24,6 +24,7 @@ public sealed class Probe
     private int _running;
     public readonly List<string> Started = [];
     public int MaxConcurrent;
+    public readonly TaskCompletionSource Gate = new();
 
     public async Task RunAsync(string name, Func<Task> work)
     {
@@ -43,15 +44,16 @@ public sealed class TestProcessor(IJobStatusReporter reporter, Probe probe, ILog
 
     public override Task ProcessAsync(TestData jobData, CancellationToken ct = default) => probe.RunAsync(jobData.Name, async () =>
     {
+        await reporter.ReportStageAsync("working", 50, ct);
         switch (jobData.Name)
         {
             case "fail": throw new InvalidOperationException("boom");
+            case "flaky" when probe.Started.Count(n => n == "flaky") == 1: throw new InvalidOperationException("once");
             case "partial": throw new PartiallyProcessedException();
             case "slow": await Task.Delay(300, ct); break;
-            case "block": await Task.Delay(Timeout.Infinite, ct); break;
+            case "block": await probe.Gate.Task.WaitAsync(ct); break;
         }
 
-        await reporter.ReportStageAsync("working", 50, ct);
         await reporter.SetResultRefAsync("ref:" + jobData.Name, ct);
     });
 }
@@ -82,11 +84,24 @@ internal static class QueueTestHost
     public static Task<T> Get<TService, T>(this IHost host, Func<TService, Task<T>> action) where TService : notnull
         => host.InScopeAsync(sp => action(sp.GetRequiredService<TService>()));
 
-    public static Task<Guid?> EnqueueAsync(this IHost host, TestData data, string jobType = "test")
-        => host.Get<IQueuePublisher, Guid?>(p => p.EnqueueAsync(jobType, data));
+    /// <summary>Запущенный хост с <see cref="TestProcessor" /> для типа "test".</summary>
+    public static async Task<IHost> StartAsync(Action<JobTypeOptions>? jobType = null,
+        Action<IServiceCollection>? services = null, Action<QueueOptions>? options = null)
+    {
+        var host = Build(s =>
+        {
+            s.AddQueueJobProcessor<TestProcessor>("test", jobType);
+            services?.Invoke(s);
+        }, options);
+        await host.StartAsync();
+        return host;
+    }
 
-    public static async Task<JobAdminItem> ItemAsync(this IHost host, Guid? id)
-        => (await host.Get<IJobAdminService, JobAdminDetails?>(a => a.GetAsync(id!.Value)))!.Item;
+    public static async Task<Guid> EnqueueAsync(this IHost host, TestData data, string jobType = "test")
+        => (await host.Get<IQueuePublisher, Guid?>(p => p.EnqueueAsync(jobType, data)))!.Value;
+
+    public static async Task<JobAdminItem> ItemAsync(this IHost host, Guid id)
+        => (await host.Get<IJobAdminService, JobAdminDetails?>(a => a.GetAsync(id)))!.Item;
 
     /// <summary>Ждёт условия не дольше 10 секунд.</summary>
     public static async Task UntilAsync(Func<Task<bool>> condition)
@@ -96,7 +111,7 @@ internal static class QueueTestHost
             await Task.Delay(20, timeout.Token);
     }
 
-    public static async Task<JobAdminItem> WaitForAsync(this IHost host, Guid? id, params QueueJobProcessingStatus[] statuses)
+    public static async Task<JobAdminItem> WaitForAsync(this IHost host, Guid id, params QueueJobProcessingStatus[] statuses)
     {
         await UntilAsync(async () =>
         {
