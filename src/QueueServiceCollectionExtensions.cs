@@ -2,6 +2,7 @@ using Elladex.Queue.Abstractions;
 using Elladex.Queue.Internal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
 
 namespace Elladex.Queue;
 
@@ -51,6 +52,61 @@ public static class QueueServiceCollectionExtensions
             configure?.Invoke(jobTypeOptions);
             options.JobTypes[jobType] = jobTypeOptions;
         });
+        return services;
+    }
+
+    /// <summary>
+    /// Источник повторяющихся задач по cron-расписанию (5 полей — стандартный cron, 6 — с секундами).
+    /// </summary>
+    public static IServiceCollection AddRecurringJobSource<TSource>(this IServiceCollection services, string jobType,
+        string cron, bool runOnStartup = false, bool singleInstance = false)
+        where TSource : class, IRecurringJobSource
+        => services.AddRecurringJobSource<TSource>(new RecurringJobSourceRegistration(typeof(TSource), jobType,
+            TenantedRecurringJobHostedService.ParseCron(cron), TimeSpan.Zero, runOnStartup, singleInstance));
+
+    /// <summary>
+    /// Источник повторяющихся задач с интервалом: первая генерация сразу на старте, затем каждые <paramref name="interval" />.
+    /// </summary>
+    public static IServiceCollection AddRecurringJobSource<TSource>(this IServiceCollection services, string jobType,
+        TimeSpan interval, bool singleInstance = false)
+        where TSource : class, IRecurringJobSource
+        => services.AddRecurringJobSource<TSource>(new RecurringJobSourceRegistration(typeof(TSource), jobType,
+            null, interval, false, singleInstance));
+
+    private static IServiceCollection AddRecurringJobSource<TSource>(this IServiceCollection services,
+        RecurringJobSourceRegistration registration)
+        where TSource : class, IRecurringJobSource
+    {
+        services.TryAddScoped<TSource>();
+        services.AddSingleton(registration);
+        return services;
+    }
+
+    /// <summary>
+    /// Мульти-тенантный источник повторяющихся задач: свой cron-цикл на каждого тенанта из
+    /// <see cref="ITenantListProvider" /> в его таймзоне.
+    /// </summary>
+    public static IServiceCollection AddTenantedRecurringJobSource<TSource>(this IServiceCollection services,
+        string jobType, string cron, bool runOnStartup = false, bool singleInstance = false)
+        where TSource : class, ITenantedRecurringJobSource
+    {
+        services.TryAddScoped<TSource>();
+        services.AddSingleton(new TenantedRecurringSourceRegistration(typeof(TSource), jobType, cron, runOnStartup, singleInstance));
+        services.AddHostedService<TenantedRecurringJobHostedService>();
+        return services;
+    }
+
+    /// <summary>
+    /// Список тенантов, получаемый <paramref name="fetch" /> и обновляемый фоновым опросом каждые <paramref name="pollInterval" />.
+    /// </summary>
+    public static IServiceCollection AddTenantListProvider(this IServiceCollection services,
+        Func<IServiceProvider, CancellationToken, Task<IReadOnlyCollection<ITenantSchedulingInfo>>> fetch,
+        TimeSpan pollInterval)
+    {
+        services.AddSingleton(new TenantListProviderRegistration(pollInterval));
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<PollingTenantListProvider>(sp, fetch));
+        services.AddSingleton<ITenantListProvider>(sp => sp.GetRequiredService<PollingTenantListProvider>());
+        services.AddHostedService(sp => sp.GetRequiredService<PollingTenantListProvider>());
         return services;
     }
 }

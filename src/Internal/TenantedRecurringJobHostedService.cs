@@ -349,7 +349,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
     /// <summary>
     /// Cron регистрации: 5 полей → стандартный cron, 6 и более → с секундами.
     /// </summary>
-    private static CronExpression ParseCron(string cron)
+    internal static CronExpression ParseCron(string cron)
     {
         var fieldCount = cron.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
         var format = fieldCount >= 6 ? CronFormat.IncludeSeconds : CronFormat.Standard;

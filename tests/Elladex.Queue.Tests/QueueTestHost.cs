@@ -26,6 +26,11 @@ public sealed class Probe
     public int MaxConcurrent;
     public readonly TaskCompletionSource Gate = new();
 
+    public string[] Names
+    {
+        get { lock (Started) return [.. Started]; }
+    }
+
     public async Task RunAsync(string name, Func<Task> work)
     {
         lock (Started) Started.Add(name);
@@ -56,6 +61,26 @@ public sealed class TestProcessor(IJobStatusReporter reporter, Probe probe, ILog
 
         await reporter.SetResultRefAsync("ref:" + jobData.Name, ct);
     });
+}
+
+public sealed record TestTenant(string PartitionKey, string? TimeZoneId = null, int? TimeZoneOffsetSeconds = null)
+    : ITenantSchedulingInfo;
+
+/// <summary>Тестовый источник повторяющихся задач: одна задача на тик или на тенанта.</summary>
+public class TickSource : IRecurringJobSource, ITenantedRecurringJobSource
+{
+    public virtual string JobType => "test";
+
+    public Task<IReadOnlyCollection<IJobData>> GenerateAsync(CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyCollection<IJobData>>([new TestData { Name = "tick" }]);
+
+    public Task<IReadOnlyCollection<IJobData>> GenerateForTenantAsync(ITenantSchedulingInfo tenant, CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyCollection<IJobData>>([new TestData { Name = "tenant:" + tenant.PartitionKey }]);
+}
+
+public sealed class OtherSource : TickSource
+{
+    public override string JobType => "other";
 }
 
 /// <summary>Хост, собранный так, как его собирает пользователь библиотеки.</summary>

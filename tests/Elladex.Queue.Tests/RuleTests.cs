@@ -24,11 +24,6 @@ public class RuleTests
         }
     }
 
-    private sealed record Tenant(string? TimeZoneId, int? TimeZoneOffsetSeconds) : ITenantSchedulingInfo
-    {
-        public string PartitionKey => "t";
-    }
-
     [Fact]
     public async Task BaseJobProcessor_ReachesProcessTypedAndRejectsNullLiteral()
     {
@@ -43,12 +38,12 @@ public class RuleTests
     [Fact]
     public void TenantTimeZoneResolver_NamedZoneThenOffsetFallback()
     {
-        Assert.Equal("America/New_York", TenantTimeZoneResolver.Resolve(new Tenant("America/New_York", null)).Id);
+        Assert.Equal("America/New_York", TenantTimeZoneResolver.Resolve(new TestTenant("t", "America/New_York", null)).Id);
 
-        var offset = TenantTimeZoneResolver.Resolve(new Tenant("No/Such_Zone", -18000));
+        var offset = TenantTimeZoneResolver.Resolve(new TestTenant("t", "No/Such_Zone", -18000));
         Assert.Equal(TimeSpan.FromHours(-5), offset.BaseUtcOffset);
         Assert.Equal("UTC-05:00", offset.DisplayName);
-        Assert.Same(TimeZoneInfo.Utc, TenantTimeZoneResolver.Resolve(new Tenant(null, null)));
+        Assert.Same(TimeZoneInfo.Utc, TenantTimeZoneResolver.Resolve(new TestTenant("t", null, null)));
     }
 
     [Fact]
