@@ -55,7 +55,7 @@ public sealed class TestProcessor(IJobStatusReporter reporter, Probe probe, ILog
             case "fail": throw new InvalidOperationException("boom");
             case "flaky" when probe.Started.Count(n => n == "flaky") == 1: throw new InvalidOperationException("once");
             case "partial": throw new PartiallyProcessedException();
-            case "slow": await Task.Delay(300, ct); break;
+            case "slow": await Task.Delay(500, ct); break;
             case "block": await probe.Gate.Task.WaitAsync(ct); break;
         }
 
