@@ -53,7 +53,7 @@ public sealed class TestProcessor(IJobStatusReporter reporter, Probe probe, ILog
         switch (jobData.Name)
         {
             case "fail": throw new InvalidOperationException("boom");
-            case "flaky" when probe.Started.Count(n => n == "flaky") == 1: throw new InvalidOperationException("once");
+            case "flaky" when probe.Names.Count(n => n == "flaky") == 1: throw new InvalidOperationException("once");
             case "partial": throw new PartiallyProcessedException();
             case "slow": await Task.Delay(500, ct); break;
             case "block": await probe.Gate.Task.WaitAsync(ct); break;
@@ -100,14 +100,11 @@ internal static class QueueTestHost
         return builder.Build();
     }
 
-    public static async Task<T> InScopeAsync<T>(this IHost host, Func<IServiceProvider, Task<T>> action)
+    public static async Task<T> Get<TService, T>(this IHost host, Func<TService, Task<T>> action) where TService : notnull
     {
         await using var scope = host.Services.CreateAsyncScope();
-        return await action(scope.ServiceProvider);
+        return await action(scope.ServiceProvider.GetRequiredService<TService>());
     }
-
-    public static Task<T> Get<TService, T>(this IHost host, Func<TService, Task<T>> action) where TService : notnull
-        => host.InScopeAsync(sp => action(sp.GetRequiredService<TService>()));
 
     /// <summary>Запущенный хост с <see cref="TestProcessor" /> для типа "test".</summary>
     public static async Task<IHost> StartAsync(Action<JobTypeOptions>? jobType = null,
