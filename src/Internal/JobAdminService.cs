@@ -85,7 +85,7 @@ internal sealed class JobAdminService : IJobAdminService
         // 12:00 plus a 15-minute interval gives 12:15.
         var schedules = recurringSources
             .Select(source => (source.JobType, new JobScheduleInfo(
-                source.SourceType.Name,
+                source.SourceType.FullName!,
                 source.Cron?.ToString(),
                 source.Cron is null ? source.Interval : null,
                 source.RunOnStartup,
@@ -94,7 +94,7 @@ internal sealed class JobAdminService : IJobAdminService
                     ? now + source.Interval
                     : source.Cron.GetNextOccurrence(now, TimeZoneInfo.Utc))))
             .Concat(tenantedSources.Select(source => (source.JobType, new JobScheduleInfo(
-                source.SourceType.Name,
+                source.SourceType.FullName!,
                 source.Cron,
                 null,
                 source.RunOnStartup,

@@ -27,7 +27,17 @@ internal sealed class JobCancellationWatcher : IDisposable
             while (!_stop.IsCancellationRequested)
             {
                 await Task.Delay(pollInterval, _stop.Token).ConfigureAwait(false);
-                var snapshot = await statusStore.GetAsync(jobId, _stop.Token).ConfigureAwait(false);
+                JobStatusSnapshot? snapshot;
+                try
+                {
+                    snapshot = await statusStore.GetAsync(jobId, _stop.Token).ConfigureAwait(false);
+                }
+                catch (Exception) when (!_stop.IsCancellationRequested)
+                {
+                    // Сбой одного чтения не останавливает опрос: следующее чтение — через pollInterval.
+                    continue;
+                }
+
                 if (snapshot?.Status == JobStatus.Cancelled)
                 {
                     _cancelledSignal.Cancel();

@@ -43,6 +43,9 @@ internal sealed class RecurringJobHostedService(
     /// </summary>
     private const string LeaderLockKeyPrefix = "recurring:";
 
+    /// <summary>Наибольшее ожидание одного вызова Task.Delay в cron-цикле.</summary>
+    internal static readonly TimeSpan MaxTimerWait = TimeSpan.FromDays(30);
+
     /// <summary>
     /// The registrations are copied once, so the emptiness check and the loops all see the same
     /// set.
@@ -139,6 +142,7 @@ internal sealed class RecurringJobHostedService(
 
     private async Task RunCronLoopAsync(RecurringJobSourceRegistration registration, CronExpression cron, CancellationToken ct)
     {
+        var timeProvider = _timeProvider ?? TimeProvider.System;
         try
         {
             if (registration.RunOnStartup)
@@ -148,7 +152,7 @@ internal sealed class RecurringJobHostedService(
 
             while (!ct.IsCancellationRequested)
             {
-                var now = DateTime.UtcNow;
+                var now = timeProvider.GetUtcNow().UtcDateTime;
                 // GetNextOccurrence excludes the given moment, so a tick that just fired is not
                 // fired again.
                 var next = cron.GetNextOccurrence(now, TimeZoneInfo.Utc);
@@ -162,10 +166,12 @@ internal sealed class RecurringJobHostedService(
                 }
 
                 var wait = next.Value - now;
-                // This guards Task.Delay against a zero or negative wait.
-                if (wait > TimeSpan.Zero)
+                // This guards Task.Delay against a zero or negative wait. Task.Delay waits at most
+                // about 49 days, so a longer wait is taken in parts until the occurrence is reached.
+                while (wait > TimeSpan.Zero)
                 {
-                    await Task.Delay(wait, ct);
+                    await Task.Delay(wait < MaxTimerWait ? wait : MaxTimerWait, timeProvider, ct);
+                    wait = next.Value - timeProvider.GetUtcNow().UtcDateTime;
                 }
 
                 await GenerateAndPublishAsync(registration, ct);
@@ -232,10 +238,10 @@ internal sealed class RecurringJobHostedService(
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown so that the cron and interval loops stop. Any other error
-            // is logged, and the loop keeps its schedule.
+            // Only the host's stop is rethrown, so that the cron and interval loops stop. Any other
+            // error, a cancellation from an internal timeout too, is logged, and the loop keeps its schedule.
             throw;
         }
         catch (Exception ex)

@@ -49,7 +49,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
     private readonly TimeProvider _timeProvider;
     private readonly TenantedRecurringSourceRegistration[] _registrations;
     /// <summary>
-    /// This dictionary is changed only in DiffAndApplyAsync, which runs under _refreshGate, and in
+    /// This dictionary is changed only under _refreshGate: in DiffAndApplyAsync, and in
     /// StopAllLoopsAsync during shutdown.
     /// </summary>
     private readonly Dictionary<LoopKey, ActiveLoop> _active = new();
@@ -182,6 +182,11 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
         {
             _refreshGate.Release();
         }
+
+        // A request raised after the last check but before the release failed to take the gate,
+        // so it is run here.
+        if (Volatile.Read(ref _pendingRefresh) == 1 && !ct.IsCancellationRequested)
+            await RefreshLoopsAsync(ct);
     }
 
     /// <summary>
@@ -195,7 +200,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
         {
             tenants = await _tenants.GetTenantsAsync(ct);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -280,10 +285,19 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
 
     private async Task StopAllLoopsAsync()
     {
-        // The keys are copied because StopLoopAsync removes entries from _active while this loop
+        // The gate waits out a rebuild pass still running on the Changed handler's thread. The
+        // keys are copied because StopLoopAsync removes entries from _active while this loop
         // iterates.
-        foreach (var key in _active.Keys.ToList())
-            await StopLoopAsync(key);
+        await _refreshGate.WaitAsync(CancellationToken.None);
+        try
+        {
+            foreach (var key in _active.Keys.ToList())
+                await StopLoopAsync(key);
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
     }
 
     private async Task RunTenantCronLoopAsync(TenantedRecurringSourceRegistration registration, ITenantSchedulingInfo tenant, CancellationToken ct)
@@ -315,7 +329,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
         {
             while (!ct.IsCancellationRequested)
             {
-                var nowUtc = DateTime.UtcNow;
+                var nowUtc = _timeProvider.GetUtcNow().UtcDateTime;
                 // Cronos treats fromUtc as exclusive, so a tick that fires exactly on an
                 // occurrence gets the next one. For "0 3 * * *" in a UTC+3 zone, the result is
                 // 00:00 UTC.
@@ -335,8 +349,12 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
                 }
 
                 var wait = nextUtc.Value - nowUtc;
-                if (wait > TimeSpan.Zero)
-                    await Task.Delay(wait, ct);
+                // Task.Delay waits at most about 49 days, so a longer wait is taken in parts.
+                while (wait > TimeSpan.Zero)
+                {
+                    await Task.Delay(wait < RecurringJobHostedService.MaxTimerWait ? wait : RecurringJobHostedService.MaxTimerWait, _timeProvider, ct);
+                    wait = nextUtc.Value - _timeProvider.GetUtcNow().UtcDateTime;
+                }
 
                 // The next occurrence is computed from the clock after generation finishes, so
                 // occurrences that fall inside a long generation are skipped, not caught up.
@@ -400,7 +418,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
                 }
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) { _logger.LogError(ex, "Ошибка при генерации задач {JobType} для тенанта {Tenant}", registration.JobType, tenant.PartitionKey); }
     }
 }

@@ -1,4 +1,6 @@
+using System.Reflection;
 using Elladex.Queue.Abstractions;
+using Elladex.Queue.InMemory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using static Elladex.Queue.Abstractions.QueueJobProcessingStatus;
@@ -104,6 +106,36 @@ public class ProcessingTests
         await host.WaitForAsync(after, Processed);
         Assert.False(await CancelAsync(after, company));
         Assert.Equal(["block", "after"], host.Services.GetRequiredService<Probe>().Started);
+    }
+
+    /// <summary>Хранилище статусов, чьё первое чтение статуса падает, как при короткой недоступности БД.</summary>
+    public class FirstStatusReadFails : DispatchProxy
+    {
+        public object Store = null!;
+        private int _reads;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+            => method!.Name == nameof(IJobStatusStore.GetAsync) && Interlocked.Increment(ref _reads) == 1
+                ? Task.FromException<JobStatusSnapshot?>(new TimeoutException())
+                : method.Invoke(Store, args);
+    }
+
+    [Fact]
+    public async Task RunningJob_IsStillCancelled_AfterAFailedStatusRead()
+    {
+        using var host = await QueueTestHost.StartAsync(services: s => s.AddSingleton(sp =>
+        {
+            var store = DispatchProxy.Create<IJobStatusStore, FirstStatusReadFails>();
+            ((FirstStatusReadFails)(object)store).Store = sp.GetRequiredService<InMemoryQueueProvider>();
+            return store;
+        }));
+
+        var id = await host.EnqueueAsync(new TestData { Name = "block" });
+        await host.WaitForAsync(id, Processing);
+        await Task.Delay(200);
+
+        Assert.True(await host.Get<IJobAdminService, bool>(a => a.CancelAsync(id)));
+        Assert.Equal(JobStatus.Cancelled, (await host.WaitForAsync(id, Interrupted)).Status);
     }
 
     [Fact]

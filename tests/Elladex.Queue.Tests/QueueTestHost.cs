@@ -25,6 +25,7 @@ public sealed class Probe
     public readonly List<string> Started = [];
     public int MaxConcurrent;
     public readonly TaskCompletionSource Gate = new();
+    public readonly HashSet<string> Cancelled = [];
 
     public string[] Names
     {
@@ -81,6 +82,24 @@ public class TickSource : IRecurringJobSource, ITenantedRecurringJobSource
 public sealed class OtherSource : TickSource
 {
     public override string JobType => "other";
+}
+
+/// <summary>Источник, чей первый вызов на каждое имя бросает отмену не от остановки хоста (как внутренний таймаут).</summary>
+public sealed class CancelsOnceSource(Probe probe) : IRecurringJobSource, ITenantedRecurringJobSource
+{
+    public string JobType => "test";
+
+    public Task<IReadOnlyCollection<IJobData>> GenerateAsync(CancellationToken ct = default) => GenerateOnceCancelledAsync("tick");
+
+    public Task<IReadOnlyCollection<IJobData>> GenerateForTenantAsync(ITenantSchedulingInfo tenant, CancellationToken ct = default)
+        => GenerateOnceCancelledAsync("tenant:" + tenant.PartitionKey);
+
+    private Task<IReadOnlyCollection<IJobData>> GenerateOnceCancelledAsync(string name)
+    {
+        lock (probe.Cancelled)
+            if (probe.Cancelled.Add(name)) throw new OperationCanceledException("timeout");
+        return Task.FromResult<IReadOnlyCollection<IJobData>>([new TestData { Name = name }]);
+    }
 }
 
 /// <summary>Хост, собранный так, как его собирает пользователь библиотеки.</summary>

@@ -38,6 +38,37 @@ public class RecurringTests
     }
 
     [Fact]
+    public async Task Loops_KeepTheirSchedule_AfterACancellationThatIsNotTheHostStopping()
+    {
+        using var host = await QueueTestHost.StartAsync(services: s => s
+            .AddRecurringJobSource<CancelsOnceSource>("test", TimeSpan.FromMilliseconds(200))
+            .AddTenantedRecurringJobSource<CancelsOnceSource>("test", "* * * * * *")
+            .AddTenantListProvider((_, _) => Task.FromResult<IReadOnlyCollection<ITenantSchedulingInfo>>([new TestTenant("t1")]),
+                TimeSpan.FromHours(1)));
+        var probe = host.Services.GetRequiredService<Probe>();
+
+        await QueueTestHost.UntilAsync(() => Task.FromResult(probe.Names.Contains("tick") && probe.Names.Contains("tenant:t1")));
+    }
+
+    [Fact]
+    public async Task CronLoops_ReachAnOccurrenceFartherAwayThanOneTimerWaits()
+    {
+        var time = new FakeTimeProvider(new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero));
+        using var host = await QueueTestHost.StartAsync(services: s => s
+            .AddSingleton<TimeProvider>(time)
+            .AddRecurringJobSource<TickSource>("test", Yearly, runOnStartup: true)
+            .AddTenantedRecurringJobSource<OtherSource>("other", Yearly, runOnStartup: true)
+            .AddTenantListProvider((_, _) => Task.FromResult<IReadOnlyCollection<ITenantSchedulingInfo>>([new TestTenant("t1")]),
+                TimeSpan.FromHours(1)));
+        async Task<bool> BothAsync(int count) => await CountAsync(host, "test") == count && await CountAsync(host, "other") == count;
+        await QueueTestHost.UntilAsync(() => BothAsync(1));
+
+        await Task.Delay(200);
+        time.Advance(TimeSpan.FromDays(306));
+        await QueueTestHost.UntilAsync(() => BothAsync(2));
+    }
+
+    [Fact]
     public async Task TenantedSource_GeneratesPerTenant_AndForANewlyPolledTenant()
     {
         ITenantSchedulingInfo[] tenants = [new TestTenant("t1", "Europe/Moscow")];
