@@ -44,7 +44,7 @@ internal sealed class RecurringJobHostedService(
     private const string LeaderLockKeyPrefix = "recurring:";
 
     /// <summary>Наибольшее ожидание одного вызова Task.Delay в cron-цикле.</summary>
-    internal static readonly TimeSpan MaxTimerWait = TimeSpan.FromDays(30);
+    private static readonly TimeSpan MaxTimerWait = TimeSpan.FromDays(30);
 
     /// <summary>
     /// The registrations are copied once, so the emptiness check and the loops all see the same
@@ -166,12 +166,10 @@ internal sealed class RecurringJobHostedService(
                 }
 
                 var wait = next.Value - now;
-                // This guards Task.Delay against a zero or negative wait. Task.Delay waits at most
-                // about 49 days, so a longer wait is taken in parts until the occurrence is reached.
-                while (wait > TimeSpan.Zero)
+                // This guards Task.Delay against a zero or negative wait.
+                if (wait > TimeSpan.Zero)
                 {
-                    await Task.Delay(wait < MaxTimerWait ? wait : MaxTimerWait, timeProvider, ct);
-                    wait = next.Value - timeProvider.GetUtcNow().UtcDateTime;
+                    await DelayUntilAsync(next.Value, timeProvider, ct);
                 }
 
                 await GenerateAndPublishAsync(registration, ct);
@@ -247,6 +245,19 @@ internal sealed class RecurringJobHostedService(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ошибка при генерации повторяющихся задач из {Source}", registration.SourceType.Name);
+        }
+    }
+
+    /// <summary>
+    ///     Ждёт момента <paramref name="nextUtc" /> по часам <paramref name="timeProvider" />. Task.Delay ждёт не дольше
+    ///     ~49 суток, поэтому долгое ожидание идёт частями, каждый раз от текущего времени.
+    /// </summary>
+    internal static async Task DelayUntilAsync(DateTime nextUtc, TimeProvider timeProvider, CancellationToken ct)
+    {
+        for (var wait = nextUtc - timeProvider.GetUtcNow().UtcDateTime; wait > TimeSpan.Zero;
+             wait = nextUtc - timeProvider.GetUtcNow().UtcDateTime)
+        {
+            await Task.Delay(wait < MaxTimerWait ? wait : MaxTimerWait, timeProvider, ct);
         }
     }
 

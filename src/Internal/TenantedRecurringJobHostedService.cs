@@ -349,12 +349,8 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
                 }
 
                 var wait = nextUtc.Value - nowUtc;
-                // Task.Delay waits at most about 49 days, so a longer wait is taken in parts.
-                while (wait > TimeSpan.Zero)
-                {
-                    await Task.Delay(wait < RecurringJobHostedService.MaxTimerWait ? wait : RecurringJobHostedService.MaxTimerWait, _timeProvider, ct);
-                    wait = nextUtc.Value - _timeProvider.GetUtcNow().UtcDateTime;
-                }
+                if (wait > TimeSpan.Zero)
+                    await RecurringJobHostedService.DelayUntilAsync(nextUtc.Value, _timeProvider, ct);
 
                 // The next occurrence is computed from the clock after generation finishes, so
                 // occurrences that fall inside a long generation are skipped, not caught up.
