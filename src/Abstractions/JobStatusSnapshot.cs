@@ -1,7 +1,7 @@
 namespace Elladex.Queue.Abstractions;
 
 /// <summary>
-/// Снимок состояния задачи очереди, возвращаемый <see cref="IJobScheduler.GetJobStatusAsync"/>.
+/// Снимок состояния задачи очереди, возвращаемый <see cref="IJobStatusStore.GetAsync"/>.
 /// </summary>
 /// <param name="Id">Идентификатор записи очереди</param>
 /// <param name="JobType">Полное имя типа задачи</param>

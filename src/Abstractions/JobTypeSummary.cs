@@ -1,8 +1,8 @@
 namespace Elladex.Queue.Abstractions;
 
 /// <summary>
-/// Снимок состояния одного типа задач для интерфейса диагностики (GH-8).
-/// Возвращается агрегирующим методом <c>IJobScheduler.GetJobTypeSummariesAsync</c>.
+/// Снимок состояния одного типа задач для интерфейса диагностики.
+/// Возвращается агрегирующим методом <see cref="IJobAdminStore.GetSummaryAsync"/>.
 /// </summary>
 /// <param name="JobType">Полное имя типа задачи</param>
 /// <param name="CountsByStatus">Количество записей очереди по статусу (<see cref="QueueJobProcessingStatus"/>)</param>

@@ -2,8 +2,8 @@ namespace Elladex.Queue.Abstractions;
 
 /// <summary>
 /// Бросается обработчиком, когда работа выполнена лишь частично и должна быть
-/// продолжена отдельной дочерней задачей (GH-10): родительская запись
-/// переводится в статус <see cref="QueueJobStatus.PartiallyProcessed"/>.
+/// продолжена отдельной дочерней задачей: родительская запись
+/// переводится в статус <see cref="QueueJobProcessingStatus.PartiallyProcessed"/>.
 /// </summary>
 public sealed class PartiallyProcessedException : Exception
 {
