@@ -2,7 +2,6 @@ using Elladex.Queue.Abstractions;
 using Elladex.Queue.Internal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Hosting;
 
 namespace Elladex.Queue;
 

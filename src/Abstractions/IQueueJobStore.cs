@@ -1,5 +1,3 @@
-using Elladex.Queue.Abstractions;
-
 namespace Elladex.Queue.Abstractions;
 
 /// <summary>Доступ к данным очереди: запись в таблицу и чтение партий для воркера.

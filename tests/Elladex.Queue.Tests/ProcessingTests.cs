@@ -2,7 +2,6 @@ using System.Reflection;
 using Elladex.Queue.Abstractions;
 using Elladex.Queue.InMemory;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using static Elladex.Queue.Abstractions.QueueJobProcessingStatus;
 
 namespace Elladex.Queue.Tests;
