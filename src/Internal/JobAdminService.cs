@@ -83,7 +83,7 @@ internal sealed class JobAdminService : IJobAdminService
         // is none. An interval source's next run is counted from now, not from its last run: now
         // 12:00 plus a 15-minute interval gives 12:15.
         var schedules = recurringSources
-            .Select(source => (source.JobType, new JobScheduleInfo(
+            .Select(source => (source.JobType, Schedule: new JobScheduleInfo(
                 source.SourceType.FullName!,
                 source.Cron?.ToString(),
                 source.Cron is null ? source.Interval : null,
@@ -92,14 +92,14 @@ internal sealed class JobAdminService : IJobAdminService
                 source.Cron is null
                     ? now + source.Interval
                     : source.Cron.GetNextOccurrence(now, TimeZoneInfo.Utc))))
-            .Concat(tenantedSources.Select(source => (source.JobType, new JobScheduleInfo(
+            .Concat(tenantedSources.Select(source => (source.JobType, Schedule: new JobScheduleInfo(
                 source.SourceType.FullName!,
                 source.Cron,
                 null,
                 source.RunOnStartup,
                 true,
                 null))))
-            .ToLookup(item => item.JobType, item => item.Item2, StringComparer.Ordinal);
+            .ToLookup(item => item.JobType, item => item.Schedule, StringComparer.Ordinal);
 
         var result = new List<JobTypeSummary>();
         // This lists every job type that has stored stats or is registered in options, sorted
