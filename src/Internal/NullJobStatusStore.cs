@@ -9,7 +9,7 @@ namespace Elladex.Queue.Internal;
 /// </summary>
 internal sealed class NullJobStatusStore : IJobStatusStore
 {
-    public Task CreateAsync(Guid jobId, string jobType, string partitionKey,
+    public Task CreateAsync(Guid jobId, string jobType, string? partitionKey,
         Guid? companyId, Guid? ownerUserId, CancellationToken ct = default)
         => Task.CompletedTask;
     public Task SetRunningAsync(Guid jobId, CancellationToken ct = default) => Task.CompletedTask;
