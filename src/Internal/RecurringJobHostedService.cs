@@ -165,12 +165,7 @@ internal sealed class RecurringJobHostedService(
                     return;
                 }
 
-                var wait = next.Value - now;
-                // This guards Task.Delay against a zero or negative wait.
-                if (wait > TimeSpan.Zero)
-                {
-                    await DelayUntilAsync(next.Value, timeProvider, ct);
-                }
+                await DelayUntilAsync(next.Value, timeProvider, ct);
 
                 await GenerateAndPublishAsync(registration, ct);
             }

@@ -348,9 +348,7 @@ internal sealed class TenantedRecurringJobHostedService : BackgroundService
                         registration.JobType, tenant.PartitionKey, nextUtc.Value, nextLocal, tz.Id);
                 }
 
-                var wait = nextUtc.Value - nowUtc;
-                if (wait > TimeSpan.Zero)
-                    await RecurringJobHostedService.DelayUntilAsync(nextUtc.Value, _timeProvider, ct);
+                await RecurringJobHostedService.DelayUntilAsync(nextUtc.Value, _timeProvider, ct);
 
                 // The next occurrence is computed from the clock after generation finishes, so
                 // occurrences that fall inside a long generation are skipped, not caught up.
